@@ -1,0 +1,8 @@
+using System;
+
+namespace Worker
+{
+    public sealed class DoNotCompareAttribute : Attribute
+    {
+    }
+}
