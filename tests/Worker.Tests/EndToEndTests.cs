@@ -22,6 +22,14 @@ namespace Worker.Tests
             ["Too Long"] = 3, // cut to 30 seconds, then at the end of the 5-second song
         };
 
+        private static readonly string Stubs = FindStubs(AppContext.BaseDirectory);
+
+        private static string FindStubs(string directory)
+        {
+            string stubs = Path.Combine(directory, "stubs");
+            return Directory.Exists(stubs) ? stubs : FindStubs(Path.GetDirectoryName(directory.TrimEnd('/')));
+        }
+
         private readonly string _root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private readonly string _workDirectory;
         private string Crawled => Path.Combine(_root, "Crawled");
@@ -53,12 +61,7 @@ namespace Worker.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
-            string stubs = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(stubs, "stubs")))
-            {
-                stubs = Path.GetDirectoryName(stubs.TrimEnd('/'));
-            }
-            startInfo.Environment["PATH"] = Path.Combine(stubs, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
+            startInfo.Environment["PATH"] = Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
 
             using (var process = Process.Start(startInfo))
             {
