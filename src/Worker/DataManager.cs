@@ -129,6 +129,12 @@ namespace Worker
                             OpeningOrEnding = opOrEd
                         };
 
+                        // Rows with the same answer and title share one hash and its files; keep the first.
+                        if (result.Any(e => e.Identifier == entry.Identifier))
+                        {
+                            throw new Exception("Duplicate of an earlier row " + rowdesc);
+                        }
+
                         result.Add(entry);
                     }
                     catch (Exception e)

@@ -78,6 +78,13 @@ namespace Worker
 				return;
 			}
 
+			// A changed link must be fetched again: drop the audio of the old link, which is kept under the same hash.
+			foreach (var entry in plan.Where(t => cachedEntries.Any(c => c.Identifier == t.Identifier && c.MusicLinkOrFilePath != t.MusicLinkOrFilePath)))
+			{
+				File.Delete(Path.Combine(BasePath, "original", entry.HashString + ".webm"));
+				File.Delete(Path.Combine(BasePath, "original", entry.HashString + Path.GetExtension(entry.MusicLinkOrFilePath)));
+			}
+
 			Dictionary<Task, CacheEntry> taskToEntry = new Dictionary<Task, CacheEntry>();
 			List<Task> downloadTasks = new List<Task>();
 			List<Task> processTasks = new List<Task>();

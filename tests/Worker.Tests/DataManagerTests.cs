@@ -18,7 +18,7 @@ namespace Worker.Tests
         {
             var entries = ReadSheet();
 
-            // Left out: the skipped row, the row whose skip cell is "maybe", and the row after the blank answer.
+            // Left out: the skipped row, the row whose skip cell is "maybe", the second "Song One" row, and the row after the blank answer.
             Assert.Equal(new[] { "Song One", "Start Only", "Opening", "Too Long" }, entries.Select(e => e.OriginalAnswer));
 
             var plain = entries[0];

@@ -115,6 +115,13 @@ namespace Worker.Tests
 
             Assert.Contains("There is nothing to do.", RunWorker("30\ny"));
             AssertCrawled();
+
+            // The sheet's link of "Song One" was corrected: the cache still holds the old link, and original/ its 3-second audio.
+            cached[0].MusicLinkOrFilePath = "songs/old.ogg";
+            File.WriteAllText(Path.Combine(Crawled, "cache.json"), JsonConvert.SerializeObject(cached));
+            Execute(null, "ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", "sine=duration=3", Path.Combine(Crawled, "original", cached[0].HashString + ".ogg"));
+            Assert.Contains("Copied Song One", RunWorker("30\ny"));
+            AssertCrawled();
         }
     }
 }
