@@ -65,7 +65,7 @@ namespace Worker
                         string category = reader.GetTrimmedString(3); // 종류
                         string answers = reader.GetTrimmedString(4); // 정답들
                         string originalLink = reader.GetTrimmedString(5); // 노래링크
-                        string skipOrRawString = reader.GetTrimmedString(6);
+                        string skipString = reader.GetTrimmedString(6);
                         string slice = reader.GetTrimmedString(7); // S시간~E시간
                         string hint = reader.GetTrimmedString(8) ?? ""; // 초성퀴즈
                         string hint2 = reader.GetTrimmedString(9) ?? ""; // 초성퀴즈 2 hint
@@ -80,11 +80,11 @@ namespace Worker
                         }
 
                         // 스킵조건 (TRUE일 경우 포함하지 않음)
-                        if (!bool.TryParse(skipOrRawString, out bool rawOrSkip))
+                        if (!bool.TryParse(skipString, out bool skip))
                         {
-                            throw new ArgumentNullException("Failed to parse skip string; was " + skipOrRawString);
+                            throw new ArgumentNullException("Failed to parse skip string; was " + skipString);
                         }
-                        if (rawOrSkip)
+                        if (skip)
                         {
                             _logger.Info($"Skipping {rowdesc} because skip was enabled");
                             continue;

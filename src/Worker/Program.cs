@@ -34,7 +34,7 @@ namespace Worker
 		{
 			Logger = NLog.LogManager.GetCurrentClassLogger();
 
-			TimeSpan baseTimeSpan;
+			TimeSpan maxSliceTime;
 			while (true)
 			{
 				Logger.Info("What should be the maximum length of each song, in seconds? (Example: 30, 31.4)\n곡의 최대 길이는 몇 초인가요? (예: 30, 31.4)\n오프닝과 엔딩곡을 제외한 나머지 곡은 해당 길이로 잘라집니다.\n오프닝과 엔딩곡의 경우 시트에 적힌 시작과 끝 시간대로 (없다면 시작부터 3분간으로) 잘라집니다.");
@@ -42,14 +42,14 @@ namespace Worker
 				if(double.TryParse(input, out double value) && value > 0)
 				{
 					Logger.Info($"Each song's maximum length is {value} seconds.");
-					baseTimeSpan = TimeSpan.FromSeconds(value);
+					maxSliceTime = TimeSpan.FromSeconds(value);
 					break;
 				}
 
 				Logger.Error($"Could not parse ${input} into a number or the result is 0 or less.\n입력을 숫자로 변환하지 못했거나 변환 결과가 0초 이하입니다.");
 			}
 			
-			var dataManager = new DataManager(baseTimeSpan);
+			var dataManager = new DataManager(maxSliceTime);
 			var entries = dataManager.RetrieveSheetData(ExcelPath);
 
 			List<CacheEntry> cachedEntries = new List<CacheEntry>();
