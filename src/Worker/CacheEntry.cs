@@ -78,7 +78,7 @@ namespace Worker
                 {
                     using (MD5 md5 = MD5.Create())
                     {
-                        byte[] hash = md5.ComputeHash(UnicodeEncoding.Unicode.GetBytes(Identifier));
+                        byte[] hash = md5.ComputeHash(Encoding.Unicode.GetBytes(Identifier));
                         _hashString = string.Join(string.Empty, hash.Select(ch => ch.ToString("X2")));
                     }
                 }

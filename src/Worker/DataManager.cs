@@ -105,7 +105,7 @@ namespace Worker
                             }
                         }
                         
-                        if(startPoint is null) startPoint = TimeSpan.FromSeconds(0);
+                        if(startPoint is null) startPoint = TimeSpan.Zero;
                         if (endPoint is null) endPoint = startPoint + (!string.IsNullOrEmpty(opOrEd) ? TimeSpan.FromMinutes(3) : _maxSliceTime);
 
                         if ((endPoint - startPoint) > _maxSliceTime && string.IsNullOrEmpty(opOrEd))

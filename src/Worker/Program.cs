@@ -167,7 +167,7 @@ namespace Worker
 
 		private static bool NeedDownload(CacheEntry entry)
 		{
-			return !System.IO.File.Exists(Path.Combine(BasePath, "original", entry.HashString + ".webm"));
+			return !File.Exists(Path.Combine(BasePath, "original", entry.HashString + ".webm"));
 		}
 
 		async private static Task<bool> DownloadAsync(CacheEntry entry)
@@ -226,7 +226,7 @@ namespace Worker
 			{
 				Logger.Info("Downloading " + entry.Identifier);
 
-				var youtube = new YoutubeExplode.YoutubeClient();
+				var youtube = new YoutubeClient();
 
 				Video videoMetadata = await youtube.Videos.GetAsync(entry.MusicLinkOrFilePath);
 				var streamManifest = await youtube.Videos.Streams.GetManifestAsync(entry.MusicLinkOrFilePath);
